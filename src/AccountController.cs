@@ -16,7 +16,6 @@ using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using Ais.Net.Radius;
 using System.Security.Cryptography;
-using BSIDSamlAssertion;
 using System.Security.Principal;
 using System.ServiceModel.Security;
 using System.Net.Http;

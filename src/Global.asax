@@ -1,0 +1,1 @@
+<%@ Application Inherits="PasswordstateMobile.MvcApplication" Language="C#" %>
