@@ -21,7 +21,8 @@ echo $! >> $RUN/pids
 cp -a /etc/freeradius/3.0 $RUN/raddb
 sed -i '1i bob Cleartext-Password := "hello"' $RUN/raddb/mods-config/files/authorize
 sed -i 's/^proxy_requests.*/proxy_requests = no/' $RUN/raddb/radiusd.conf
-freeradius -d $RUN/raddb -f -i 127.0.0.1 -p 1812 -l stdout > $RUN/radius.log 2>&1 &
+sed -i 's/ipaddr = \*/ipaddr = 127.0.0.1/; s/ipv6addr = ::/ipv6addr = ::1/' $RUN/raddb/sites-enabled/default
+freeradius -d $RUN/raddb -f -l stdout > $RUN/radius.log 2>&1 &
 echo $! >> $RUN/pids
 
 fastcgi-mono-server4 /applications=/:$PWD/src /socket=tcp:127.0.0.1:9480 > $RUN/fastcgi.log 2>&1 &

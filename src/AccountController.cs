@@ -55,8 +55,8 @@ namespace PasswordstateMobile
 				// A quick check to ensure we have values for UserID and the YubiKeyPassword
 				if (UserID == "")
 				{
-					// Only blank fields increment the session failure count. Lookups and OTP
-					// checks further down do not change it.
+					// Blank fields are counted here; failed lookups and OTP checks further down are
+					// counted before the Brute Force count check.
 					Session["LoginFailureCount"] = Convert.ToInt32(Session["LoginFailureCount"]) + 1;
 					oJsonResponse.Success = false;
 					oJsonResponse.Message = "UserID cannot be blank.";
@@ -213,7 +213,14 @@ namespace PasswordstateMobile
 					}
 				}
 
-				// Check for Brute Force count
+				// Count the failed login, then check for Brute Force count
+				if (!oJsonResponse.Success)
+				{
+					Session["LoginFailureCount"] = Convert.ToInt32(Session["LoginFailureCount"]) + 1;
+				}
+
+				// The decrypted secret is removed from the session on every path that ends here
+				Session.Remove("SecretKey");
 				if (Convert.ToInt32(Session["LoginFailureCount"]) == SystemSettings.MobileBrutForceAttempts)
 				{
 					oJsonResponse.Success = false;
@@ -222,9 +229,6 @@ namespace PasswordstateMobile
 				}
 				else
 				{
-					// The decrypted secret is removed from the session on every path that ends
-					// here except lockout.
-					Session.Remove("SecretKey");
 					return Json(oJsonResponse);
 				}
 			}
@@ -405,9 +409,9 @@ namespace PasswordstateMobile
 				if (OneTimePassword == generatedOTP)
 				{
 					ReturnBool = true;
-					// The stored counter becomes the counter that matched. The next login
-					// therefore starts its search at that same counter.
-					UpdateUsersHOTPCounter(Convert.ToString(Session["UserID"]), counter.ToString());
+					// The stored counter becomes the one after the counter that matched, so the
+					// same code can't be used again.
+					UpdateUsersHOTPCounter(Convert.ToString(Session["UserID"]), (counter + 1).ToString());
 					break;
 				}
 			}
@@ -422,7 +426,7 @@ namespace PasswordstateMobile
 			// The SQL Server connection string is reused with an OLE DB provider prefix. It must
 			// stay compatible with both ADO.NET providers.
 			OleDbConnection con = new OleDbConnection("Provider=SQLNCLI11;" + ConfigurationManager.ConnectionStrings["PasswordstateConnectionString"].ConnectionString);
-			SQL = "UPDATE [UserAccounts] SET TOTPClockDrift = ? WHERE (UserID = ?)";
+			SQL = "UPDATE [UserAccounts] SET YubiTOTPClockDrift = ? WHERE (UserID = ?)";
 			OleDbCommand cmd = new OleDbCommand(SQL, con);
 			// OleDb parameters are positional, matched to the '?' marks by order, not by name. The
 			// value must be added before the UserID.
@@ -441,7 +445,7 @@ namespace PasswordstateMobile
 			string SQL = "";
 
 			OleDbConnection con = new OleDbConnection("Provider=SQLNCLI11;" + ConfigurationManager.ConnectionStrings["PasswordstateConnectionString"].ConnectionString);
-			SQL = "UPDATE [UserAccounts] SET HOTPUserCounter = ? WHERE (UserID = ?)";
+			SQL = "UPDATE [UserAccounts] SET YubiHOTPUserCounter = ? WHERE (UserID = ?)";
 			OleDbCommand cmd = new OleDbCommand(SQL, con);
 			// OleDb parameters are positional, so the counter must be added before the UserID to
 			// match the '?' order.
@@ -596,7 +600,12 @@ namespace PasswordstateMobile
 					}
 				}
 
-				// Check for Brute Force attempts
+				// Count the failed login, then check for Brute Force attempts
+				if (!oJsonResponse.Success)
+				{
+					Session["LoginFailureCount"] = Convert.ToInt32(Session["LoginFailureCount"]) + 1;
+				}
+
 				if (Convert.ToInt32(Session["LoginFailureCount"]) == SystemSettings.MobileBrutForceAttempts)
 				{
 					oJsonResponse.Success = false;
@@ -616,9 +625,8 @@ namespace PasswordstateMobile
 			bool ReturnBool = false;
 			
 			string secret = Session["RADIUSSecret"].ToString();
-			// AddressList[1] is the host's second address. A host with fewer than two addresses
-			// throws here.
-			string myIP = Dns.GetHostEntry(Dns.GetHostName()).AddressList[1].ToString();
+			// The NAS-IP-Address is the host's first IPv4 address
+			string myIP = Dns.GetHostEntry(Dns.GetHostName()).AddressList.First(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).ToString();
 
 			string ServerAddress = Session["RADIUSServerIP"].ToString();
 			string ServerPort = Session["RADIUSServerPort"].ToString();
