@@ -11,10 +11,10 @@ dotnet build -v q -nologo stubs/Servers/Servers.csproj -o stubs/Servers/bin/out
 
 RUN=$PWD/run
 [ -f $RUN/pids ] && bash stop.sh
-rm -rf $RUN /tmp/passwordstate-mobile-mail
-mkdir -p $RUN /tmp/passwordstate-mobile-mail
+rm -rf $RUN /tmp/mobile-login-mail
+mkdir -p $RUN /tmp/mobile-login-mail
 
-dotnet stubs/Servers/bin/out/Servers.dll 14330 $RUN/passwordstate.db 8489 1 '+vdnAH+CMoh5UkpswreJa3FE4k8=' src/Database/Schema.sql src/Database/ExampleData.sql > $RUN/servers.log 2>&1 &
+dotnet stubs/Servers/bin/out/Servers.dll 14330 $RUN/mobile.db 8489 1 '+vdnAH+CMoh5UkpswreJa3FE4k8=' src/Database/Schema.sql src/Database/ExampleData.sql > $RUN/servers.log 2>&1 &
 echo $! >> $RUN/pids
 
 # FreeRADIUS from a copy of its packaged config, with the example RADIUS user

@@ -14,10 +14,10 @@ passed=0 failed=0
 check() { if [[ "$3" == $2 ]]; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL $1: got '${3:0:300}'"; fi; }
 yubikey() { curl -s ${3:+-b $3 -c $3} -d UserID="$1" -d YubiKeyPassword="$2" $U/LoginYubikey; }
 radius() { curl -s ${3:+-b $3 -c $3} -d UserName="$1" -d Password="$2" $U/LoginRADIUS; }
-sql() { sqlite3 -cmd '.timeout 5000' run/passwordstate.db "$1"; }
+sql() { sqlite3 -cmd '.timeout 5000' run/mobile.db "$1"; }
 otp() { echo "${1:-vvcccbhjkrnl}$(head -c 16 /dev/urandom | od -An -tx1 | tr -d ' \n' | tr 0-9a-f cbdefghijklnrtuv)"; }
 
-check "SAML logout URL for option 20" "https://idp.passwordstate.local/logout" "$(curl -s $U/QuerySAMLSessionVariables)"
+check "SAML logout URL for option 20" "https://idp.example.local/logout" "$(curl -s $U/QuerySAMLSessionVariables)"
 sql "UPDATE SystemSettings SET MobileAuthenticationOption = 0"
 check "no SAML logout URL for another option" "" "$(curl -s $U/QuerySAMLSessionVariables)"
 
@@ -30,7 +30,7 @@ check "blank UserID" '*"UserID cannot be blank."*' "$(yubikey '' 123456)"
 check "blank password" '*"Password cannot be blank."*' "$(yubikey totp.user '')"
 check "unknown UserID" "$WRONG" "$(yubikey ghost 123456)"
 check "unknown UserID audited" 1 "$(sql "SELECT COUNT(*) FROM Auditing WHERE UserID = 'ghost' AND Activity = 'Login Attempt Failed'")"
-check "unknown UserID alert mailed" "*UserID 'ghost'*" "$(cat /tmp/passwordstate-mobile-mail/*.eml)"
+check "unknown UserID alert mailed" "*UserID 'ghost'*" "$(cat /tmp/mobile-login-mail/*.eml)"
 check "no secret key" '*"No Secret Key"*' "$(yubikey nosecret.user 123456)"
 
 OTP=$(otp)

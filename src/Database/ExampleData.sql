@@ -10,5 +10,5 @@ INSERT INTO [UserAccounts] (UserID, FirstName, Surname, MobileHomePage, MobileMa
 INSERT INTO [UserAccountPolicies] (UserID, MobileHomePage, MobileMaxRecords) VALUES ('yubico.user', 'PasswordLists', NULL);
 
 -- The RADIUS secret is 'testing123', that of the localhost client in FreeRADIUS's packaged config
-INSERT INTO [SystemSettings] VALUES ('', 3, 20, 'https://idp.passwordstate.local/logout', '1', '+vdnAH+CMoh5UkpswreJa3FE4k8=', 'http://127.0.0.1:8489/wsapi/2.0/verify', 5, 10,
-'127.0.0.1', 1812, X'F2CF13B0EC32B1223B7B29A6462C0998BD28A4376EA1B4436DBB62E08408F9EF', 2, 5, 5, 64, 'security@passwordstate.local');
+INSERT INTO [SystemSettings] VALUES ('', 3, 20, 'https://idp.example.local/logout', '1', '+vdnAH+CMoh5UkpswreJa3FE4k8=', 'http://127.0.0.1:8489/wsapi/2.0/verify', 5, 10,
+'127.0.0.1', 1812, X'F2CF13B0EC32B1223B7B29A6462C0998BD28A4376EA1B4436DBB62E08408F9EF', 2, 5, 5, 64, 'security@example.local');
