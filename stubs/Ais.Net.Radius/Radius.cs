@@ -156,12 +156,12 @@ namespace Ais.Net.Radius
 		// MD5(Code + Identifier + Length + Request Authenticator + Attributes + Secret)
 		private bool IsReplyTo(Packet request, byte[] reply)
 		{
-			if (reply.Length < 20 || reply[1] != request.Identifier || (reply[2] << 8 | reply[3]) > reply.Length)
+			int length = reply.Length < 20 ? 0 : reply[2] << 8 | reply[3];
+			if (length < 20 || length > reply.Length || reply[1] != request.Identifier)
 			{
 				return false;
 			}
 
-			int length = reply[2] << 8 | reply[3];
 			byte[] expected = Packet.MD5Of(reply.Take(4).ToArray(), request.Authenticator, reply.Skip(20).Take(length - 20).ToArray(), Encoding.UTF8.GetBytes(Secret));
 			return expected.SequenceEqual(reply.Skip(4).Take(16));
 		}

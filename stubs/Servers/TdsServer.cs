@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -65,7 +66,7 @@ static class TdsServer
 					else if (type == 0x01)
 					{
 						int start = BitConverter.ToInt32(message, 0);
-						Execute(reply, db, Encoding.Unicode.GetString(message, start, message.Length - start), new Dictionary<string, object>());
+						Execute(reply, db, Encoding.Unicode.GetString(message, start, message.Length - start), new KeyValuePair<string, object>[0]);
 					}
 					else if (type == 0x03)
 					{
@@ -103,14 +104,16 @@ static class TdsServer
 	static void Send(Stream stream, byte[] data)
 	{
 		byte packetID = 1;
-		for (int offset = 0; offset < data.Length || offset == 0; offset += 4088)
+		int offset = 0;
+		do
 		{
 			int length = Math.Min(4088, data.Length - offset);
 			bool last = offset + length == data.Length;
 			stream.Write(new byte[] { 0x04, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, packetID++, 0 });
 			stream.Write(data, offset, length);
-			if (last) break;
+			offset += length;
 		}
+		while (offset < data.Length);
 	}
 
 	// RPC of sp_executesql: statement, declarations, then the named values
@@ -119,8 +122,7 @@ static class TdsServer
 		int pos = BitConverter.ToInt32(m, 0);
 		ushort nameLength = BitConverter.ToUInt16(m, pos);
 		pos += (nameLength == 0xFFFF ? 4 : 2 + 2 * nameLength) + 2;
-		List<string> names = new List<string>();
-		List<object> values = new List<object>();
+		List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
 		while (pos < m.Length)
 		{
 			string name = Encoding.Unicode.GetString(m, pos + 1, 2 * m[pos]);
@@ -163,21 +165,15 @@ static class TdsServer
 			{
 				throw new NotSupportedException("TDS parameter type 0x" + type.ToString("X2"));
 			}
-			names.Add(name);
-			values.Add(value);
+			parameters.Add(new KeyValuePair<string, object>(name, value));
 		}
 
-		Dictionary<string, object> parameters = new Dictionary<string, object>();
-		for (int i = 2; i < names.Count; i++)
-		{
-			parameters[names[i]] = values[i];
-		}
-		Execute(reply, db, (string)values[0], parameters);
+		Execute(reply, db, (string)parameters[0].Value, parameters.Skip(2));
 	}
 
 	// Results: each column as NVARCHAR(MAX) text, or VARBINARY(MAX) where its declared type names
 	// BINARY or BLOB; values in PLP form
-	static void Execute(MemoryStream reply, SqliteConnection db, string sql, Dictionary<string, object> parameters)
+	static void Execute(MemoryStream reply, SqliteConnection db, string sql, IEnumerable<KeyValuePair<string, object>> parameters)
 	{
 		BinaryWriter w = new BinaryWriter(reply);
 		try
