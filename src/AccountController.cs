@@ -62,7 +62,7 @@ namespace PasswordstateMobile
 					oJsonResponse.Message = "UserID cannot be blank.";
 
 					// Check for Brute Force attempts
-					if (Convert.ToInt32(Session["LoginFailureCount"]) == SystemSettings.MobileBrutForceAttempts)
+					if (Convert.ToInt32(Session["LoginFailureCount"]) >= SystemSettings.MobileBrutForceAttempts)
 					{
 						oJsonResponse.Success = false;
 						oJsonResponse.Message = "Brute Force Lockout.";
@@ -80,7 +80,7 @@ namespace PasswordstateMobile
 					oJsonResponse.Message = "Password cannot be blank.";
 
 					// Check for Brute Force attempts
-					if (Convert.ToInt32(Session["LoginFailureCount"]) == SystemSettings.MobileBrutForceAttempts)
+					if (Convert.ToInt32(Session["LoginFailureCount"]) >= SystemSettings.MobileBrutForceAttempts)
 					{
 						oJsonResponse.Success = false;
 						oJsonResponse.Message = "Brute Force Lockout.";
@@ -221,8 +221,10 @@ namespace PasswordstateMobile
 
 				// The decrypted secret is removed from the session on every path that ends here
 				Session.Remove("SecretKey");
-				if (Convert.ToInt32(Session["LoginFailureCount"]) == SystemSettings.MobileBrutForceAttempts)
+				if (Convert.ToInt32(Session["LoginFailureCount"]) >= SystemSettings.MobileBrutForceAttempts)
 				{
+					// A login at the limit takes back the auth cookie it just set
+					Response.Cookies.Remove(FormsAuthentication.FormsCookieName);
 					oJsonResponse.Success = false;
 					oJsonResponse.Message = "Brute Force Lockout.";
 					return Json(oJsonResponse);
@@ -274,9 +276,17 @@ namespace PasswordstateMobile
 					string responseText = "";
 					responseText = response.Content.ReadAsStringAsync().Result.ToString();
 
-					// Matching is a case-insensitive substring test on the whole response body.
-					// "status=ok" is tested first, so any body containing it counts as success.
-					if (responseText.ToLower().Contains("status=ok"))
+					// The reply is one key=value pair a line. It counts only when its status is OK, it
+					// echoes the nonce and code that were sent, and its signature h is the HMAC of the
+					// other pairs in key order.
+					Dictionary<string, string> reply = new Dictionary<string, string>();
+					foreach (string line in responseText.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+					{
+						reply[line.Split('=')[0]] = line.Substring(line.IndexOf('=') + 1);
+					}
+					string signedPairs = string.Join("&", reply.Where(p => p.Key != "h").OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + p.Value));
+					string replyValue(string key) => reply.ContainsKey(key) ? reply[key] : null;
+					if (replyValue("status") == "OK" && replyValue("nonce") == nonce && replyValue("otp") == MyYubiKeyPassword && replyValue("h") == DoSignature(signedPairs, apiKeyBytes))
 					{
 						ReturnBool = true;
 					}
@@ -291,14 +301,14 @@ namespace PasswordstateMobile
 						ErrorMessage = "Login failed - Error = " + responseText;
 						Common.AddAuditing("Login Attempt Failed", "Failed 'YubiKey Password' login attempt for UserID '" + UserID + "' from the IP Address '" + UserIPAddress + "'. Error = " + ErrorMessage, 0, 0, 1);
 					}
-
-					response.Dispose();
-					client.Dispose();
 				}
 				else
 				{
 					ReturnBool = false;
 				}
+
+				response.Dispose();
+				client.Dispose();
 			}
 
 			return ReturnBool;
@@ -492,7 +502,7 @@ namespace PasswordstateMobile
 					oJsonResponse.Message = "Username cannot be blank.";
 
 					// Check for Brute Force attempts
-					if (Convert.ToInt32(Session["LoginFailureCount"]) == SystemSettings.MobileBrutForceAttempts)
+					if (Convert.ToInt32(Session["LoginFailureCount"]) >= SystemSettings.MobileBrutForceAttempts)
 					{
 						oJsonResponse.Success = false;
 						oJsonResponse.Message = "Brute Force Lockout.";
@@ -510,7 +520,7 @@ namespace PasswordstateMobile
 					oJsonResponse.Message = "Password cannot be blank.";
 					
 					// Check for Brute Force attempts
-					if (Convert.ToInt32(Session["LoginFailureCount"]) == SystemSettings.MobileBrutForceAttempts)
+					if (Convert.ToInt32(Session["LoginFailureCount"]) >= SystemSettings.MobileBrutForceAttempts)
 					{
 						oJsonResponse.Success = false;
 						oJsonResponse.Message = "Brute Force Lockout.";
@@ -606,8 +616,10 @@ namespace PasswordstateMobile
 					Session["LoginFailureCount"] = Convert.ToInt32(Session["LoginFailureCount"]) + 1;
 				}
 
-				if (Convert.ToInt32(Session["LoginFailureCount"]) == SystemSettings.MobileBrutForceAttempts)
+				if (Convert.ToInt32(Session["LoginFailureCount"]) >= SystemSettings.MobileBrutForceAttempts)
 				{
+					// A login at the limit takes back the auth cookie it just set
+					Response.Cookies.Remove(FormsAuthentication.FormsCookieName);
 					oJsonResponse.Success = false;
 					oJsonResponse.Message = "Brute Force Lockout.";
 					return Json(oJsonResponse);

@@ -55,6 +55,8 @@ check "RADIUS unknown user name audited" 1 "$(sql "SELECT COUNT(*) FROM Auditing
 JAR=$(mktemp)
 yubikey totp.user 000000 $JAR > /dev/null; yubikey totp.user 000001 $JAR > /dev/null
 check "third wrong code locks out" '*"Brute Force Lockout."*' "$(yubikey totp.user 000002 $JAR)"
+check "fourth wrong code stays locked out" '*"Brute Force Lockout."*' "$(yubikey totp.user 000003 $JAR)"
+check "right code when locked out sets no auth cookie" '*"Brute Force Lockout."*-0' "$(yubikey totp.user $(oathtool --totp -N 'now + 3 minutes' $K) $JAR)-$(grep -c AUTH $JAR)"
 JAR=$(mktemp)
 radius bob wrong1 $JAR > /dev/null; radius bob wrong2 $JAR > /dev/null
 check "third wrong RADIUS password locks out" '*"Brute Force Lockout."*' "$(radius bob wrong3 $JAR)"

@@ -32,7 +32,8 @@ static class Program
 	}
 
 	// Answers in the service's key=value lines: the HMAC-SHA1 signature h over the other
-	// parameters (sorted by name) must be the client's, and a well-formed OTP counts once
+	// parameters (sorted by name) must be the client's, and a well-formed OTP counts once; the
+	// reply is signed the same way
 	static void ServeYubico(int port, string clientID, byte[] apiKey)
 	{
 		HttpListener listener = new HttpListener();
@@ -49,7 +50,9 @@ static class Program
 				: query["h"] != Convert.ToBase64String(HMACSHA1.HashData(apiKey, Encoding.ASCII.GetBytes(signed))) ? "BAD_SIGNATURE"
 				: !Regex.IsMatch(otp, "^[cbdefghijklnrtuv]{32,48}$") ? "BAD_OTP"
 				: !seen.Add(otp) ? "REPLAYED_OTP" : "OK";
-			byte[] body = Encoding.ASCII.GetBytes("otp=" + otp + "\r\nnonce=" + query["nonce"] + "\r\nt=" + DateTime.UtcNow.ToString("o") + "\r\nstatus=" + status + "\r\n");
+			string reply = "nonce=" + query["nonce"] + "&otp=" + otp + "&status=" + status + "&t=" + DateTime.UtcNow.ToString("o");
+			string h = Convert.ToBase64String(HMACSHA1.HashData(apiKey, Encoding.ASCII.GetBytes(reply)));
+			byte[] body = Encoding.ASCII.GetBytes("h=" + h + "\r\n" + reply.Replace("&", "\r\n") + "\r\n");
 			context.Response.OutputStream.Write(body);
 			context.Response.Close();
 		}
