@@ -40,6 +40,7 @@ static class Program
 		listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
 		listener.Start();
 		HashSet<string> seen = new HashSet<string>();
+		string Sign(string pairs) => Convert.ToBase64String(HMACSHA1.HashData(apiKey, Encoding.ASCII.GetBytes(pairs)));
 		while (true)
 		{
 			HttpListenerContext context = listener.GetContext();
@@ -47,12 +48,11 @@ static class Program
 			string otp = query["otp"] ?? "";
 			string signed = string.Join("&", query.AllKeys.Where(k => k != "h").OrderBy(k => k, StringComparer.Ordinal).Select(k => k + "=" + query[k]));
 			string status = query["id"] != clientID ? "NO_SUCH_CLIENT"
-				: query["h"] != Convert.ToBase64String(HMACSHA1.HashData(apiKey, Encoding.ASCII.GetBytes(signed))) ? "BAD_SIGNATURE"
+				: query["h"] != Sign(signed) ? "BAD_SIGNATURE"
 				: !Regex.IsMatch(otp, "^[cbdefghijklnrtuv]{32,48}$") ? "BAD_OTP"
 				: !seen.Add(otp) ? "REPLAYED_OTP" : "OK";
 			string reply = "nonce=" + query["nonce"] + "&otp=" + otp + "&status=" + status + "&t=" + DateTime.UtcNow.ToString("o");
-			string h = Convert.ToBase64String(HMACSHA1.HashData(apiKey, Encoding.ASCII.GetBytes(reply)));
-			byte[] body = Encoding.ASCII.GetBytes("h=" + h + "\r\n" + reply.Replace("&", "\r\n") + "\r\n");
+			byte[] body = Encoding.ASCII.GetBytes("h=" + Sign(reply) + "\r\n" + reply.Replace("&", "\r\n") + "\r\n");
 			context.Response.OutputStream.Write(body);
 			context.Response.Close();
 		}
