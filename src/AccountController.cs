@@ -581,10 +581,8 @@ namespace PasswordstateMobile
 									// AuthenticateRADIUS runs, because it reads every one of them
 									// from there.
 									QueryRADIUSSessionVariables();
-									
-									// The result is compared as the string "True", which matches
-									// bool.ToString for true.
-									if (AuthenticateRADIUS(UserName, Password).ToString() == "True")
+
+									if (AuthenticateRADIUS(UserName, Password))
 									{
 										FormsAuthentication.SetAuthCookie(Session["UserID"].ToString(), false);
 										oJsonResponse.Success = true;
@@ -644,26 +642,19 @@ namespace PasswordstateMobile
 			string ServerPort = Session["RADIUSServerPort"].ToString();
 			// Stored timeouts are in seconds and the client takes milliseconds. For example, 5
 			// becomes 5000.
-			string SendTimeout = (Convert.ToInt32(Session["RADIUSSendTimeout"]) * 1000).ToString();
-			string ReceiveTimeout = (Convert.ToInt32(Session["RADIUSReceiveTimeout"]) * 1000).ToString();
+			int SendTimeout = Convert.ToInt32(Session["RADIUSSendTimeout"]) * 1000;
+			int ReceiveTimeout = Convert.ToInt32(Session["RADIUSReceiveTimeout"]) * 1000;
 			string TTL = Session["RADIUSTTL"].ToString();
 			string Retries = Session["RADIUSRetries"].ToString();
 
-			string myUserName = UserName;
-			string myPassword = Password;
+			Ais.Net.Radius.Client client = new Ais.Net.Radius.Client(ServerAddress, Convert.ToUInt16(ServerPort), secret) { SendTimeout = SendTimeout, ReceiveTimeout = ReceiveTimeout, Ttl = Convert.ToInt16(TTL) };
+			Ais.Net.Radius.AccessRequest packet = new Ais.Net.Radius.AccessRequest(myIP, Attributes.ServiceType.LoginFramedUser, UserName, Password, client);
 
-			Ais.Net.Radius.Client client = new Ais.Net.Radius.Client(ServerAddress, Convert.ToUInt16(ServerPort), secret) { SendTimeout = Convert.ToInt32(SendTimeout), ReceiveTimeout = Convert.ToInt32(ReceiveTimeout), Ttl = Convert.ToInt16(TTL) };
-			Ais.Net.Radius.AccessRequest packet = new Ais.Net.Radius.AccessRequest(myIP, Attributes.ServiceType.LoginFramedUser, myUserName, myPassword, client);
-
-			object response = client.Send(packet, true, Convert.ToInt32(Retries));
-			// The reply's Packet and PacketType are read by reflection. A property rename in the
-			// RADIUS library would throw at run time.
-			object responsePacket = response.GetType().GetProperty("Packet").GetValue(response, null);
-			object responsePacketType = responsePacket.GetType().GetProperty("PacketType").GetValue(responsePacket, null);
+			Ais.Net.Radius.Response response = client.Send(packet, true, Convert.ToInt32(Retries));
 
 			// Only an Access-Accept packet counts as success. Reject, challenge and any other
 			// packet type all fail.
-			if (Convert.ToInt32(responsePacketType) == (int)PacketType.AccessAccept)
+			if (response.Packet.PacketType == PacketType.AccessAccept)
 			{
 				ReturnBool = true;
 			}
