@@ -118,12 +118,10 @@ namespace PasswordstateMobile
 						{
 							con.Open();
 
-							SqlCommand cmd = new SqlCommand(SQL, con);
-
 							SQL += "SELECT UserID, FirstName, Surname, MobileHomePage, MobileMaxRecords, YubiTOTPTimeStep, YubiTOTPClockDrift, YubiHOTPUserCounter, YubiHOTPOTPDigits, YubiType, YubiSecretKey, CultureInfo ";
 							SQL += "FROM [UserAccounts] ";
 							SQL += "WHERE UserID = @UserID ";
-							cmd = new SqlCommand(SQL, con);
+							SqlCommand cmd = new SqlCommand(SQL, con);
 							cmd.Parameters.AddWithValue("@UserID", dbUserID);
 
 							SqlDataReader dr = cmd.ExecuteReader();
@@ -273,8 +271,7 @@ namespace PasswordstateMobile
 
 				if (response.StatusCode == HttpStatusCode.OK)
 				{
-					string responseText = "";
-					responseText = response.Content.ReadAsStringAsync().Result.ToString();
+					string responseText = response.Content.ReadAsStringAsync().Result;
 
 					// The reply is one key=value pair a line. It counts only when its status is OK, it
 					// echoes the nonce and code that were sent, and its signature h is the HMAC of the
@@ -355,7 +352,7 @@ namespace PasswordstateMobile
 				if (TOTPPasswordValid(OneTimePassword, TimeStep, drift * 60))
 				{
 					// Store the new clock drift for the user if it has moved
-					if (!(drift == UserClockDrift | drift == UserClockDrift + 1))
+					if (!(drift == UserClockDrift || drift == UserClockDrift + 1))
 					{
 						UpdateUsersTOTPClockDrift(Convert.ToString(Session["UserID"]), drift.ToString());
 					}
@@ -556,12 +553,10 @@ namespace PasswordstateMobile
 						{
 							con.Open();
 
-							SqlCommand cmd = new SqlCommand(SQL, con);
-
 							SQL += "SELECT UserID, FirstName, Surname, MobileHomePage, MobileMaxRecords ";
 							SQL += "FROM [UserAccounts] ";
 							SQL += "WHERE UserID = @UserID ";
-							cmd = new SqlCommand(SQL, con);
+							SqlCommand cmd = new SqlCommand(SQL, con);
 							cmd.Parameters.AddWithValue("@UserID", UserID);
 
 							SqlDataReader dr = cmd.ExecuteReader();
@@ -685,11 +680,9 @@ namespace PasswordstateMobile
 			{
 				con.Open();
 
-				SqlCommand cmd = new SqlCommand(SQL, con);
-
 				SQL = "SELECT RADIUSServerIP, RADIUSServerPort, RADIUSSecret, RADIUSRetries, RADIUSSendTimeout, RADIUSReceiveTimeout, RADIUSTTL ";
 				SQL += "FROM [SystemSettings]";
-				cmd = new SqlCommand(SQL, con);
+				SqlCommand cmd = new SqlCommand(SQL, con);
 
 				SqlDataReader dr = cmd.ExecuteReader();
 
@@ -722,11 +715,9 @@ namespace PasswordstateMobile
 			{
 				con.Open();
 
-				SqlCommand cmd = new SqlCommand(SQL, con);
-
 				SQL = "SELECT MobileAuthenticationOption, MobileSAMLLogoutURL ";
 				SQL += "FROM [SystemSettings]";
-				cmd = new SqlCommand(SQL, con);
+				SqlCommand cmd = new SqlCommand(SQL, con);
 
 				// Enter the executed values into the datareader
 				SqlDataReader dr = cmd.ExecuteReader();
